@@ -29,17 +29,21 @@ public class LauncherTests : IDisposable {
         _launcher = Process.Start(info);
     }
 
-    private string WaitFor(string text, string log = "host.log", int seconds = 15) {
+    private string ReadLog(string log = "host.log") {
         var path = Path.Combine(_dir, log);
+        return File.Exists(path) ? File.ReadAllText(path) : "";
+    }
+
+    private string WaitFor(string text, string log = "host.log", int seconds = 15) {
         for (var end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end; Thread.Sleep(200)) {
-            if (File.Exists(path) && File.ReadAllText(path).Contains(text)) return File.ReadAllText(path);
+            var content = ReadLog(log);
+            if (content.Contains(text)) return content;
         }
         throw new Xunit.Sdk.XunitException("no '" + text + "' in " + log);
     }
 
     private int CorePid() {
-        var path = Path.Combine(_dir, "host.log");
-        var match = Regex.Match(File.Exists(path) ? File.ReadAllText(path) : "", @"core started pid=(\d+)");
+        var match = Regex.Match(ReadLog(), @"core started pid=(\d+)");
         return match.Success ? int.Parse(match.Groups[1].Value) : 0;
     }
 
