@@ -78,7 +78,7 @@ internal static class Program {
         Log("form created");
         form.Shown += async (_, _) => {
             Log("form shown, waiting for server");
-            if (!WaitForServer(port, token, 25_000)) {
+            if (!await System.Threading.Tasks.Task.Run(() => WaitForServer(port, token, 25_000))) {
                 Log("server wait failed");
                 MessageBox.Show("Сервер лаунчера не запустился. Проверьте .origin-tanks\\launcher.log.", "Origin Tanks", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 // Closing the form raises FormClosing, which stops the core that was already

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
@@ -55,6 +56,26 @@ public class LauncherTests : IDisposable {
         }
     }
 
+    [DllImport("libX11.so.6")] private static extern IntPtr XOpenDisplay(string name);
+    [DllImport("libX11.so.6")] private static extern IntPtr XInternAtom(IntPtr display, string name, bool onlyIfExists);
+    [DllImport("libX11.so.6")] private static extern int XSendEvent(IntPtr display, IntPtr window, bool propagate, IntPtr mask, long[] xevent);
+    [DllImport("libX11.so.6")] private static extern int XCloseDisplay(IntPtr display);
+
+    // Sends WM_DELETE_WINDOW to the launcher's window, as the close button does: a ClientMessage (type 33) laid out in longs.
+    private void CloseLauncherWindow() {
+        using var xdotool = Process.Start(new ProcessStartInfo("xdotool", "search --sync --name \"^Origin Tanks Launcher$\"") { RedirectStandardOutput = true });
+        var window = (IntPtr) long.Parse(xdotool.StandardOutput.ReadLine());
+        var display = XOpenDisplay(null);
+        var clientMessage = new long[24];
+        clientMessage[0] = 33;
+        clientMessage[4] = (long) window;
+        clientMessage[5] = (long) XInternAtom(display, "WM_PROTOCOLS", false);
+        clientMessage[6] = 32;
+        clientMessage[7] = (long) XInternAtom(display, "WM_DELETE_WINDOW", false);
+        XSendEvent(display, window, false, IntPtr.Zero, clientMessage);
+        XCloseDisplay(display);
+    }
+
     [Fact]
     public void StartsCoreWithArgumentsAndOpensItsPage() {
         Launch("a b", "x\"y");
@@ -86,6 +107,16 @@ public class LauncherTests : IDisposable {
         WaitFor("server wait failed", seconds: 40);
         PressReturnOnMessageBox();
         WaitFor("form closing");
+        Assert.True(_launcher.WaitForExit(10_000));
+        Assert.False(Directory.Exists("/proc/" + CorePid()));
+    }
+
+    [Fact]
+    public void ClosingWhileWaitingForCoreStopsIt() {
+        Launch("--token=wrong");
+        WaitFor("form shown, waiting for server");
+        CloseLauncherWindow();
+        Assert.DoesNotContain("server wait failed", WaitFor("form closing", seconds: 5));
         Assert.True(_launcher.WaitForExit(10_000));
         Assert.False(Directory.Exists("/proc/" + CorePid()));
     }
