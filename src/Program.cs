@@ -156,8 +156,8 @@ internal static class Program {
 
     private static string Quote(string value) {
         // Only spaces and double quotes cause quoting. For example, a b becomes "a b", and x"y
-        // becomes "x\"y".
+        // becomes "x\"y". Backslashes before a quote or the end are doubled, so a b\ becomes "a b\\".
         if (value.IndexOf(' ') < 0 && value.IndexOf('"') < 0) return value;
-        return "\"" + value.Replace("\"", "\\\"") + "\"";
+        return "\"" + System.Text.RegularExpressions.Regex.Replace(value, @"\\(?=\\*(""|\z))", @"\\").Replace("\"", "\\\"") + "\"";
     }
 }
